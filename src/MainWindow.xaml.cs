@@ -594,7 +594,7 @@ public partial class MainWindow : Window
 
     /// <summary>The Hosting link in the window header.</summary>
     private void Hosting_Click(object sender, RoutedEventArgs e)
-        => AppInfo.OpenUrl(AppInfo.BluehostReferral);
+        => AppInfo.OpenUrl(AppInfo.BluehostUrl);
 
     /// <summary>Writes the report to a temporary HTML file and opens it.</summary>
     private void OpenReportInBrowser()
@@ -1327,7 +1327,7 @@ public partial class MainWindow : Window
             Style = (Style)FindResource(emphasise ? "AccentButton" : "GhostButton"),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        button.Click += (_, _) => AppInfo.OpenUrl(AppInfo.BluehostReferral);
+        button.Click += (_, _) => AppInfo.OpenUrl(AppInfo.BluehostUrl);
         Grid.SetColumn(button, 1);
 
         grid.Children.Add(text);
@@ -1718,7 +1718,7 @@ public partial class MainWindow : Window
             sb.AppendLine();
         }
         sb.AppendLine($"Created by {AppInfo.Author} - {AppInfo.Website}");
-        sb.AppendLine($"Support this free software: {AppInfo.Donate}");
+        sb.AppendLine($"Support this free software: {AppInfo.DonateUrl}");
         return sb.ToString();
     }
 
@@ -1768,7 +1768,7 @@ public partial class MainWindow : Window
         }
         sb.AppendLine();
         // The two spaces before \n make a Markdown line break.
-        sb.AppendLine($"---\nCreated by {AppInfo.Author} - {AppInfo.Website}  \nSupport this free software: {AppInfo.Donate}");
+        sb.AppendLine($"---\nCreated by {AppInfo.Author} - {AppInfo.Website}  \nSupport this free software: {AppInfo.DonateUrl}");
         return sb.ToString();
     }
 
@@ -1816,7 +1816,7 @@ public partial class MainWindow : Window
         {
             sb.AppendLine($"<section><h2>My notes</h2><div style=\"white-space:pre-wrap\">{H(notes)}</div></section>");
         }
-        sb.AppendLine($"<footer>Created by {H(AppInfo.Author)} &ndash; <a href=\"{H(AppInfo.Website)}\">{H(AppInfo.Website)}</a> &middot; <a href=\"{H(AppInfo.Donate)}\">Support this free software</a></footer></main></body></html>");
+        sb.AppendLine($"<footer>Created by {H(AppInfo.Author)} &ndash; <a href=\"{H(AppInfo.Website)}\">{H(AppInfo.Website)}</a> &middot; <a href=\"{H(AppInfo.DonateUrl)}\">Support this free software</a></footer></main></body></html>");
         return sb.ToString();
     }
 

@@ -8,6 +8,9 @@ using PelleRia.Models;
 
 namespace PelleRia.Services;
 
+/// <summary>The three report sections one website inspection fills.</summary>
+public sealed record WebResult(Section Site, Section Security, Section Page);
+
 /// <summary>
 /// Probes a host over HTTP, following redirects by hand, and fills the three report sections plus
 /// the shared Findings.

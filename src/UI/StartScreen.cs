@@ -138,18 +138,18 @@ public static class StartScreen
 /// <summary>The "please support this" card, in two sizes, shared by every screen.</summary>
 public static class SupportCard
 {
-    //welcome = full size, for the start screen; otherwise the compact nudge.
-    public static Border Build(bool welcome, int lookups)
+    //startScreen = full size, for the start screen and the About window; otherwise the compact nudge.
+    public static Border Build(bool startScreen = true, int lookups = 0)
     {
         // The full-size card ignores lookups. The compact card mentions the count only from 3
         // lookups up, and N0 adds group separators, for example 1234 becomes "1,234" in an English
         // culture.
-        var heading = welcome
+        var heading = startScreen
             ? "Help keep Seldelio DomainScope free"
             : lookups >= 3
                 ? $"You've run {lookups:N0} lookups with Seldelio DomainScope"
                 : "Was this report useful?";
-        var body = welcome
+        var body = startScreen
             ? "Seldelio DomainScope is free: no ads, no accounts, no tracking. But it takes a lot of time to build and maintain, and I can't keep offering it for free without donations. If it saves you time, please consider chipping in."
             : "This app is free, but I can't keep building and maintaining it without donations. If it helped you today, a small donation keeps it free for everyone.";
         var donate = new Button
