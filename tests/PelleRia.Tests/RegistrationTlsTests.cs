@@ -1,0 +1,66 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using PelleRia.Models;
+using PelleRia.Services;
+using Xunit;
+
+namespace PelleRia.Tests;
+
+/// <summary>The registration check on the stand-in's RDAP data, and the TLS check on a listener of the test's own.</summary>
+public class RegistrationTlsTests
+{
+    static Row Row(Section s, string key) => Assert.Single(s.Rows, r => r.Key == key);
+
+    [Fact]
+    public async Task Tls_reports_an_untrusted_certificate_its_days_left_and_version()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var san = new SubjectAlternativeNameBuilder();
+        san.AddDnsName("localhost");
+        request.CertificateExtensions.Add(san.Build());
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(20).AddHours(1));
+
+        var listener = new TcpListener(IPAddress.Loopback, 443);
+        listener.Start();
+        try
+        {
+            var server = Task.Run(async () =>
+            {
+                using var client = await listener.AcceptTcpClientAsync();
+                await using var ssl = new SslStream(client.GetStream());
+                await ssl.AuthenticateAsServerAsync(cert);
+            });
+            var f = new Findings();
+
+            var s = await TlsService.InspectAsync("localhost", f, CancellationToken.None);
+
+            Assert.False(f.CertTrusted);
+            Assert.Equal(Level.Bad, Row(s, "Certificate trusted").Level);
+            Assert.Contains("chain isn't trusted", Row(s, "Certificate trusted").Value);
+            Assert.DoesNotContain("name doesn't match", Row(s, "Certificate trusted").Value);
+            Assert.Equal(20, f.CertDaysLeft);
+            Assert.Equal(Level.Warn, Row(s, "Expires").Level);
+            Assert.Equal("localhost", f.CertIssuer);
+            Assert.Equal("localhost", Row(s, "Covers").Value);
+            Assert.Equal(Level.Good, Row(s, "TLS version").Level);
+            Assert.False(f.HttpsProblem);
+            await server.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
+    public async Task Tls_turns_a_failed_connection_into_one_bad_row()
+    {
+        var f = new Findings();
+        // Nothing listens on localhost:443 outside the test above, so the connection is refused.
+        var s = await TlsService.InspectAsync("localhost", f, CancellationToken.None);
+        Assert.Equal(Level.Bad, Assert.Single(s.Rows).Level);
+        Assert.True(f.HttpsProblem);
+        Assert.Null(f.CertDaysLeft);
+    }
+}
