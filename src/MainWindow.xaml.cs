@@ -963,7 +963,7 @@ public partial class MainWindow : Window
     /// A quick take on the result: what it is, whether it looks live, its health,
     /// and its headline security feature. The colour of each is its level.
     /// </summary>
-    private static Section BuildOverview(Findings f)
+    internal static Section BuildOverview(Findings f)
     {
         var s = new Section("Overview", "📌");
 
