@@ -130,8 +130,8 @@ public static class DnsService
             var candidate = string.Join('.', labels.Skip(i));
             var result = await SafeAsync(candidate, "NS", ct);
             // Answers are filtered by type because the list can hold other record types, such as a
-            // CNAME chain.
-            if (result.Answers.Any(a => a.Type == 2)) return candidate; // NS  =  the zone is delegated here
+            // CNAME chain. NS records that follow a CNAME belong to the alias's target, not here.
+            if (result.Answers.Any(a => a.Type == 2) && result.Answers.All(a => a.Type != 5)) return candidate; // NS  =  the zone is delegated here
             // Once the resolvers are unreachable, the offline guess below is used instead of
             // firing more failing queries.
             if (result.Status == -1) break;                              // resolver unreachable - don't keep going

@@ -14,6 +14,47 @@ public class RegistrationTlsTests
 {
     static Row Row(Section s, string key) => Assert.Single(s.Rows, r => r.Key == key);
 
+    static async Task<(Section, Findings)> Registration(string host)
+    {
+        var f = new Findings { Host = host };
+        var dns = await DnsService.ResolveAsync(host, CancellationToken.None);
+        return (await RegistrationService.LookupAsync(dns, f, CancellationToken.None), f);
+    }
+
+    [Fact]
+    public async Task Registration_reads_the_registrar_dates_and_transfer_lock()
+    {
+        // www is a CNAME to the apex, whose NS answer must not make www its own zone.
+        var (s, f) = await Registration("www.brightmoor.example");
+
+        Assert.True(f.Registered);
+        Assert.Equal("Lanternfish Names Ltd", f.Registrar);
+        Assert.Equal(new DateTimeOffset(2009, 6, 15, 10, 20, 31, TimeSpan.Zero), f.Created);
+        Assert.Equal(new DateTimeOffset(2033, 6, 15, 10, 20, 31, TimeSpan.Zero), f.Expires);
+        Assert.Equal((int)Math.Floor((f.Expires!.Value - DateTimeOffset.UtcNow).TotalDays), f.ExpiresInDays);
+        Assert.Equal(Level.Good, Row(s, "Expires").Level);
+        Assert.StartsWith("15 June 2009   (", Row(s, "Registered on").Value);
+        Assert.Equal("20 May 2025", Row(s, "Last updated").Value);
+        Assert.Equal(("On", Level.Good), (Row(s, "Transfer lock").Value, Row(s, "Transfer lock").Level));
+        Assert.Equal("ns1.nimbusdns.example\nns2.nimbusdns.example", Row(s, "Nameservers").Value);
+    }
+
+    [Fact]
+    public async Task Registration_of_an_expired_unlocked_name_and_of_an_unknown_one()
+    {
+        var (expired, f) = await Registration("fadedvine.example");
+        Assert.True(f.Registered);
+        Assert.True(f.ExpiresInDays < 0);
+        Assert.Equal(("1 February 2024   (expired)", Level.Bad), (Row(expired, "Expires").Value, Row(expired, "Expires").Level));
+        Assert.Equal(Level.Warn, Row(expired, "Transfer lock").Level);
+        Assert.Equal("client hold\nredemption period", Row(expired, "Status").Value);
+
+        var (unknown, g) = await Registration("nowhere.example");
+        Assert.False(g.Registered);
+        Assert.Equal(Level.Good, Assert.Single(unknown.Rows).Level);
+        Assert.Null(g.Expires);
+    }
+
     [Fact]
     public async Task Tls_reports_an_untrusted_certificate_its_days_left_and_version()
     {
