@@ -74,8 +74,7 @@ public static class TlsService
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
-            while (ex.InnerException != null) ex = ex.InnerException;
-            section.Add("Connection", "Couldn't make a secure connection on port 443: " + ex.Message, Level.Bad);
+            section.Add("Connection", "Couldn't make a secure connection on port 443: " + WebService.Describe(ex), Level.Bad);
             f.HttpsProblem = true;
         }
         return section;

@@ -47,7 +47,7 @@ public static class WebService
     /// Reports the innermost exception's message, which is usually the specific network or TLS
     /// cause rather than a generic wrapper.
     /// </summary>
-    static string Describe(Exception ex)
+    internal static string Describe(Exception ex)
     {
         var inner = ex;
         while (inner.InnerException != null) inner = inner.InnerException;

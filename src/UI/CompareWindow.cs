@@ -148,8 +148,9 @@ public sealed class CompareWindow : Window
                 grid.Children.Add(mark);
             }
             Cell(grid, i, 0, key, "MutedBrush");
-            Cell(grid, i, 1, l?.Value ?? "—", LevelBrush(l));
-            Cell(grid, i, 2, r?.Value ?? "—", LevelBrush(r));
+            // A missing row is Info, in the plain text colour.
+            Cell(grid, i, 1, l?.Value ?? "—", HeroCard.Keys(l?.Level ?? Level.Info).color);
+            Cell(grid, i, 2, r?.Value ?? "—", HeroCard.Keys(r?.Level ?? Level.Info).color);
         }
         return new Border
         {
@@ -161,15 +162,6 @@ public sealed class CompareWindow : Window
             Child = grid,
         };
     }
-
-    /// <summary>The brush of a row's level, as the report cards colour it.</summary>
-    private static string LevelBrush(Row? row) => row?.Level switch
-    {
-        Level.Good => "GoodBrush",
-        Level.Warn => "WarnBrush",
-        Level.Bad => "BadBrush",
-        _ => "TextBrush",
-    };
 
     private static void Cell(Grid grid, int row, int column, string text, string brush)
     {

@@ -24,7 +24,7 @@ public static class HeroCard
     /// <summary>
     /// Info and any other level fall back to plain text on the neutral panel tint.
     /// </summary>
-    private static (string color, string soft) Keys(Level l) => l switch
+    internal static (string color, string soft) Keys(Level l) => l switch
     {
         Level.Good => ("GoodBrush", "GoodSoft"),
         Level.Warn => ("WarnBrush", "WarnSoft"),

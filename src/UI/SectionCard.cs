@@ -81,13 +81,7 @@ public sealed class SectionCard
             {
                 Text = row.Value,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = Res(row.Level switch
-                {
-                    Level.Good => "GoodBrush",
-                    Level.Warn => "WarnBrush",
-                    Level.Bad => "BadBrush",
-                    _ => "TextBrush",
-                }),
+                Foreground = Res(HeroCard.Keys(row.Level).color),
             };
             // A row without a key is a plain line across the card, such as a recommendation.
             if (row.Key.Length == 0)
