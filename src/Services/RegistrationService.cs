@@ -58,11 +58,17 @@ public static class RegistrationService
         try
         {
             using var resp = await Http.Client.GetAsync("https://rdap.org/domain/" + Uri.EscapeDataString(dns.Apex), ct);
-            // The registry has no record of the name at all.
+            // No record: rdap.org also answers 404 when the TLD's registry publishes no RDAP server,
+            // so only a name that doesn't exist in DNS counts as free; otherwise it stays unknown.
             if (resp.StatusCode == HttpStatusCode.NotFound)
             {
-                f.Registered = false;
-                section.Add("Registration", "No registration record was found, so this name looks available to register.", Level.Good);
+                if (dns.NxDomain)
+                {
+                    f.Registered = false;
+                    section.Add("Registration", "No registration record was found, so this name looks available to register.", Level.Good);
+                }
+                else
+                    section.Add("Registration", "No registration record was found. The registry may not publish RDAP.", Level.Info);
                 return section;
             }
             resp.EnsureSuccessStatusCode();

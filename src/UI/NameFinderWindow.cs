@@ -133,9 +133,9 @@ public sealed class NameFinderWindow : Window
         var ct = _cts.Token;
         _rows.Clear();
 
-        // The first label of what was typed: "acme.com", "https://acme.com/shop" and "acme" give "acme".
+        // The first label of the registered domain: "acme.com", "https://www.acme.co.uk/shop" and "acme" give "acme".
         var typed = _name.Text.Trim();
-        var name = (DomainParser.TryParse(typed, out var host, out _) ? host : typed.ToLowerInvariant()).Split('.')[0];
+        var name = (DomainParser.TryParse(typed, out var host, out _) ? DomainParser.GuessApex(host) : typed.ToLowerInvariant()).Split('.')[0];
         // The name must make a valid domain under an extension, so DomainParser has the last word.
         if (!DomainParser.TryParse(name + ".com", out _, out var error))
         {

@@ -40,7 +40,7 @@ public class RegistrationTlsTests
     }
 
     [Fact]
-    public async Task Registration_of_an_expired_unlocked_name_and_of_an_unknown_one()
+    public async Task Registration_of_an_expired_unlocked_name_an_unknown_one_and_one_without_RDAP()
     {
         var (expired, f) = await Registration("fadedvine.example");
         Assert.True(f.Registered);
@@ -53,6 +53,11 @@ public class RegistrationTlsTests
         Assert.False(g.Registered);
         Assert.Equal(Level.Good, Assert.Single(unknown.Rows).Level);
         Assert.Null(g.Expires);
+
+        // Delegated in DNS but without an RDAP record: unknown, not free.
+        var (norecord, h) = await Registration("cheaphost.example");
+        Assert.Null(h.Registered);
+        Assert.Equal(Level.Info, Assert.Single(norecord.Rows).Level);
     }
 
     [Fact]
