@@ -425,6 +425,11 @@ public partial class MainWindow : Window
                 }
             }
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // The dropped file couldn't be read, for example it is locked or access is denied.
+            MessageBox.Show(ex.Message, AppInfo.Name);
+        }
         catch
         {
             // Best effort.

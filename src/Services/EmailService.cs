@@ -66,10 +66,10 @@ public static class EmailService
             Level level; string verdict;
             // Checks run strictest first and need whitespace before "all", so "v=spf1 -all"
             // matches but an "all" inside another term does not. Both -all and ~all are rated
-            // Good.
+            // Good; a bare "all" means "+all".
             if (Regex.IsMatch(spf, @"\s-all\b"))       { level = Level.Good; verdict = "Strict (-all)"; }
             else if (Regex.IsMatch(spf, @"\s~all\b"))  { level = Level.Good; verdict = "Soft fail (~all)"; }
-            else if (Regex.IsMatch(spf, @"\s[?+]all\b")) { level = Level.Bad; verdict = "Too permissive"; }
+            else if (Regex.IsMatch(spf, @"\s[?+]?all\b")) { level = Level.Bad; verdict = "Too permissive"; }
             else                                       { level = Level.Warn; verdict = "No 'all' rule"; }
             f.Spf = verdict;
             section.Add("SPF", $"{verdict}\n{spf}", level);

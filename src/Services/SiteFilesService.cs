@@ -81,7 +81,7 @@ public static class SiteFilesService
         {
             section.Add("security.txt", "Found. The site publishes a security contact.", Level.Good);
             var m = System.Text.RegularExpressions.Regex.Match(security.body, @"(?im)^\s*contact:\s*(\S+)");
-            section.Add("Security contact", m.Groups[1].Value, Level.Info);
+            if (m.Success) section.Add("Security contact", m.Groups[1].Value, Level.Info);
         }
         else section.Add("security.txt", "Not found", Level.Info);
 
