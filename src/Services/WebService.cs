@@ -186,9 +186,9 @@ public static class WebService
             sec.Note = "These headers help protect visitors. Missing ones are suggestions, not errors.";
 
             // ---- page content & technology ----
-            var ct0 = last.Content.Headers.ContentType?.MediaType ?? "";
+            var mediaType = last.Content.Headers.ContentType?.MediaType ?? "";
             // A missing media type is treated as possibly HTML, so that page is still parsed.
-            if (ct0.Length == 0 || ct0.Contains("html", StringComparison.OrdinalIgnoreCase))
+            if (mediaType.Length == 0 || mediaType.Contains("html", StringComparison.OrdinalIgnoreCase))
             {
                 string html = "";
                 // Read failures other than cancellation leave html empty. AnalysePage then reports
@@ -199,7 +199,7 @@ public static class WebService
                 AnalysePage(html, last, page, f);
             }
             else
-                page.Note = "The address returns " + ct0 + ", not an HTML page.";
+                page.Note = "The address returns " + mediaType + ", not an HTML page.";
         }
 
         return new WebResult(site, sec, page);

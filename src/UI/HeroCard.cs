@@ -168,18 +168,18 @@ public static class HeroCard
         words.Children.Add(chips);
 
         // Registration timeline — where in the life of the registration we are.
-        if (f.Created is { } c0 && f.Expires is { } e0 && e0 > c0)
+        if (f.Created is { } created && f.Expires is { } expires && expires > created)
         {
             // The fraction of the term elapsed is clamped to 0–1, so clock skew or an already
             // expired name still gives 0–100. For example, 73 days into a 365-day term gives 20%.
-            // The e0 > c0 test above keeps the divisor positive.
-            double pct = Math.Clamp((DateTimeOffset.UtcNow - c0).TotalDays / (e0 - c0).TotalDays, 0, 1) * 100;
+            // The expires > created test above keeps the divisor positive.
+            double pct = Math.Clamp((DateTimeOffset.UtcNow - created).TotalDays / (expires - created).TotalDays, 0, 1) * 100;
             words.Children.Add(new ProgressBar { Minimum = 0, Maximum = 100, Value = pct, Height = 6,
                                                   BorderThickness = new Thickness(0), Foreground = Res("Accent"),
                                                   Background = Res("Line"), Margin = new Thickness(0, 2, 0, 4) });
             words.Children.Add(new TextBlock
             {
-                Text = $"Registered {Fmt.Date(c0)}   ·   {pct:0}% of the current term used   ·   expires {Fmt.Date(e0)}",
+                Text = $"Registered {Fmt.Date(created)}   ·   {pct:0}% of the current term used   ·   expires {Fmt.Date(expires)}",
                 Foreground = Res("MutedBrush"), FontSize = 11,
             });
         }
