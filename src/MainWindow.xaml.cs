@@ -1011,7 +1011,7 @@ public partial class MainWindow : Window
             // An untrusted certificate is always Bad. A trusted one is Bad below 14 days
             // (including expired), Warn from 14 to 29 days and Good from 30.
             s.Add("SSL certificate", f.CertTrusted
-                    ? (certDays < 0 ? $"Expired" : $"Valid, {certDays} days left")
+                    ? (certDays < 0 ? "Expired" : $"Valid, {certDays} days left")
                     : "Problem detected (see the SSL card)",
                 f.CertTrusted ? (certDays < 14 ? Level.Bad : certDays < 30 ? Level.Warn : Level.Good) : Level.Bad);
         }

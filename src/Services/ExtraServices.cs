@@ -92,7 +92,7 @@ public static class ExtraServices
         Task<DnsResult?> bimiTask = TryAsync($"default._bimi.{apex}", "TXT", ct);
         // TryAsync swallows errors, so this can only throw on cancellation. After it finishes, the
         // .Result reads below don't block.
-        await Task.WhenAll(dkimTasks.Cast<Task>().Concat([mtaTask, tlsTask, bimiTask]));
+        await Task.WhenAll(dkimTasks.Concat([mtaTask, tlsTask, bimiTask]));
 
         // DKIM: a selector is only a hit when it serves an actual public key (v=DKIM1 or p=).
         List<string> hits = [];

@@ -7,7 +7,7 @@ public static class RecentService
     const int Max = 10;
     static List<string>? _recent, _pinned;
 
-    static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PelleRia");
+    static string Dir => AppInfo.DataDir;
     static string RecentPath => Path.Combine(Dir, "recent.json");
     static string PinnedPath => Path.Combine(Dir, "pinned.json");
 

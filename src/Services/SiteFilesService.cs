@@ -14,17 +14,17 @@ public static class SiteFilesService
     /// Gives (false, "") for a non-success status, an HTML body, or any failure other than
     /// cancellation of ct.
     /// </summary>
-    static async Task<(bool ok, string body)> ProbeAsync(System.Uri origin, string path, CancellationToken ct)
+    static async Task<(bool ok, string body)> ProbeAsync(Uri origin, string path, CancellationToken ct)
     {
         try
         {
             // Reading headers first lets the status and type be checked before any of the body is
             // downloaded.
-            using var resp = await Http.Client.GetAsync(new System.Uri(origin, path), HttpCompletionOption.ResponseHeadersRead, ct);
+            using var resp = await Http.Client.GetAsync(new Uri(origin, path), HttpCompletionOption.ResponseHeadersRead, ct);
             string type = resp.Content.Headers.ContentType?.MediaType ?? "";
             // An HTML reply is treated as not found, so a page served with status 200 in place of
             // the file does not count. A missing content type passes as "".
-            if (!resp.IsSuccessStatusCode || type.Contains("html", System.StringComparison.OrdinalIgnoreCase))
+            if (!resp.IsSuccessStatusCode || type.Contains("html", StringComparison.OrdinalIgnoreCase))
                 return (false, "");
 
             string body = await Http.ReadLimitedAsync(resp.Content, 300_000, ct);
@@ -38,13 +38,13 @@ public static class SiteFilesService
     {
         var section = new Section("Site files", "🗂️");
 
-        System.Uri origin;
+        Uri origin;
         try
         {
-            var fin = new System.Uri(f.FinalUrl ?? "https://" + host + "/");
-            origin = new System.Uri(fin.GetLeftPart(System.UriPartial.Authority));
+            var fin = new Uri(f.FinalUrl ?? "https://" + host + "/");
+            origin = new Uri(fin.GetLeftPart(UriPartial.Authority));
         }
-        catch { origin = new System.Uri("https://" + host); }
+        catch { origin = new Uri("https://" + host); }
 
         // The three probes run concurrently; reading Result after WhenAll does not block.
         var robotsT   = ProbeAsync(origin, "/robots.txt", ct);
@@ -59,10 +59,10 @@ public static class SiteFilesService
         if (robots.ok)
         {
             // Only Disallow lines with a value are counted; an empty "Disallow:" is not.
-            int rules = System.Text.RegularExpressions.Regex.Matches(robots.body, @"(?im)^\s*disallow:\s*\S").Count;
+            int rules = Regex.Matches(robots.body, @"(?im)^\s*disallow:\s*\S").Count;
             section.Add("robots.txt", $"Found ({rules} disallow rule{(rules == 1 ? "" : "s")})", Level.Good);
 
-            var maps = System.Text.RegularExpressions.Regex.Matches(robots.body, @"(?im)^\s*sitemap:\s*(\S+)")
+            var maps = Regex.Matches(robots.body, @"(?im)^\s*sitemap:\s*(\S+)")
                           .Select(m => m.Groups[1].Value).Take(5).ToList();
             if (maps.Count > 0) section.Add("Sitemaps listed", string.Join("\n", maps), Level.Info);
         }
@@ -70,7 +70,7 @@ public static class SiteFilesService
 
         if (sitemap.ok)
         {
-            int urls = System.Text.RegularExpressions.Regex.Matches(sitemap.body, "<loc>", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Count;
+            int urls = Regex.Matches(sitemap.body, "<loc>", RegexOptions.IgnoreCase).Count;
             // The "+" is there because the body is cut at 300,000 bytes, so the count may be
             // partial.
             section.Add("sitemap.xml", urls > 0 ? $"Found ({urls}+ entries in the first 300 KB)" : "Found", Level.Good);
@@ -80,7 +80,7 @@ public static class SiteFilesService
         if (security.ok)
         {
             section.Add("security.txt", "Found. The site publishes a security contact.", Level.Good);
-            var m = System.Text.RegularExpressions.Regex.Match(security.body, @"(?im)^\s*contact:\s*(\S+)");
+            var m = Regex.Match(security.body, @"(?im)^\s*contact:\s*(\S+)");
             if (m.Success) section.Add("Security contact", m.Groups[1].Value, Level.Info);
         }
         else section.Add("security.txt", "Not found", Level.Info);

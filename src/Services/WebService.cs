@@ -161,7 +161,7 @@ public static class WebService
             {
                 site.Header("Redirect chain");
                 for (int i = 0; i < hops.Count; i++)
-                    site.Add(i == 0 ? "Step 1" : $"Step {i + 1}",
+                    site.Add($"Step {i + 1}",
                         $"{hops[i].status}  {hops[i].url}", Level.Info);
             }
 

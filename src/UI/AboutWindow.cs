@@ -74,7 +74,7 @@ public sealed class AboutWindow : Window
         };
         // The folder is created first so that opening it works on a first run, before anything has
         // been saved. Any failure is shown to the user.
-        open.Click += (_, _) => { try { System.IO.Directory.CreateDirectory(AppInfo.DataDir); AppInfo.OpenUrl(AppInfo.DataDir); } catch (Exception ex) { MessageBox.Show(this, ex.Message, "Seldelio DomainScope"); } };
+        open.Click += (_, _) => { try { System.IO.Directory.CreateDirectory(AppInfo.DataDir); AppInfo.OpenUrl(AppInfo.DataDir); } catch (Exception ex) { MessageBox.Show(this, ex.Message, AppInfo.Name); } };
         var clear = new Button
         {
             Content = "Clear saved data", Style = (Style)Application.Current.FindResource("GhostButton"),
@@ -85,7 +85,7 @@ public sealed class AboutWindow : Window
         {
             // Anything other than an explicit Yes, including closing the box, leaves the data
             // untouched.
-            if (MessageBox.Show(this, "Delete your recent and pinned domains, notes, change snapshots and settings?\n\nReports you saved yourself are not affected. Restart the app to finish.", "Seldelio DomainScope", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+            if (MessageBox.Show(this, "Delete your recent and pinned domains, notes, change snapshots and settings?\n\nReports you saved yourself are not affected. Restart the app to finish.", AppInfo.Name, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             try
             {
                 // Directory.Delete throws when the folder is missing, so a second clear would
@@ -93,9 +93,9 @@ public sealed class AboutWindow : Window
                 // running app already holds in memory stays, which is why the prompt asks for a
                 // restart.
                 if (System.IO.Directory.Exists(AppInfo.DataDir)) System.IO.Directory.Delete(AppInfo.DataDir, recursive: true);
-                MessageBox.Show(this, "Saved data cleared.", "Seldelio DomainScope");
+                MessageBox.Show(this, "Saved data cleared.", AppInfo.Name);
             }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, "Seldelio DomainScope"); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, AppInfo.Name); }
         };
         var share = new Button
         {
@@ -109,7 +109,7 @@ public sealed class AboutWindow : Window
         {
             try { System.Windows.Clipboard.SetText("I use Seldelio DomainScope, a free Windows tool that shows everything about any domain name: https://www.domainscope.example/");
                   share.Content = "Copied ✓"; await System.Threading.Tasks.Task.Delay(1500); share.Content = "Tell a friend"; }
-            catch (Exception ex) { MessageBox.Show(this, ex.Message, "Seldelio DomainScope"); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, AppInfo.Name); }
         };
         // Share and open carry a right margin and clear has none, so clear has to stay last to
         // avoid trailing space.

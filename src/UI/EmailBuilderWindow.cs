@@ -323,7 +323,7 @@ public sealed class EmailBuilderWindow : Window
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, ex.Message, "Seldelio DomainScope");
+                MessageBox.Show(this, ex.Message, AppInfo.Name);
             }
         };
 
